@@ -89,6 +89,7 @@ namespace FenvaZo._0_
                     rootFolderName = item.Substring(item.LastIndexOf("\\") + 1);//folder name
                 }
                 tempPstName = rootFolderName;
+                pstSerial = 0;
                 // If "Archive.pst" exists, the first free name among "Archive_1.pst",
                 // "Archive_2.pst" and so on is used, so earlier output is not overwritten.
                 if (File.Exists(savePath + tempPstName + ".pst"))
@@ -1336,7 +1337,8 @@ namespace FenvaZo._0_
         }
 
         /// <summary>
-        /// Same flow as the DOC conversion; only the Word save format differs.
+        /// Same flow as the DOC conversion; only the Word save format and the ".rtf" extension
+        /// differ.
         /// </summary>
         public static void TelvarenRtfConversation()
         {
@@ -1425,16 +1427,16 @@ namespace FenvaZo._0_
                                 {
                                     fileName = fileName.Substring(0, 80);
                                 }
-                                if (File.Exists(savePath + folderPath + "\\" + fileName + ".doc"))
+                                if (File.Exists(savePath + folderPath + "\\" + fileName + ".rtf"))
                                 {
                                     int x = 1;
-                                    while (File.Exists(savePath + folderPath + "\\" + fileName + "(" + x + ").doc"))
+                                    while (File.Exists(savePath + folderPath + "\\" + fileName + "(" + x + ").rtf"))
                                     {
                                         x++;
                                     }
                                     fileName = fileName + "(" + x + ")";
                                 }
-                                docFile = new FileInfo(savePath + folderPath + "\\" + fileName + ".doc");
+                                docFile = new FileInfo(savePath + folderPath + "\\" + fileName + ".rtf");
                                 Microsoft.Office.Interop.Word.Application appWord = new Microsoft.Office.Interop.Word.Application();
                                 Microsoft.Office.Interop.Word.Document wordDocument = new Microsoft.Office.Interop.Word.Document();
                                 try
@@ -1515,16 +1517,16 @@ namespace FenvaZo._0_
                             {
                                 fileName = fileName.Substring(0, 80);
                             }
-                            if (File.Exists(savePath + rootFolderName + "\\" + fileName + ".doc"))
+                            if (File.Exists(savePath + rootFolderName + "\\" + fileName + ".rtf"))
                             {
                                 int x = 1;
-                                while (File.Exists(savePath + rootFolderName + "\\" + fileName + "(" + x + ").doc"))
+                                while (File.Exists(savePath + rootFolderName + "\\" + fileName + "(" + x + ").rtf"))
                                 {
                                     x++;
                                 }
                                 fileName = fileName + "(" + x + ")";
                             }
-                            docFile = new FileInfo(savePath + rootFolderName + "\\" + fileName + ".doc");
+                            docFile = new FileInfo(savePath + rootFolderName + "\\" + fileName + ".rtf");
                             Microsoft.Office.Interop.Word.Application appWord = new Microsoft.Office.Interop.Word.Application();
                             Microsoft.Office.Interop.Word.Document wordDocument = new Microsoft.Office.Interop.Word.Document();
                             try
@@ -1835,12 +1837,12 @@ namespace FenvaZo._0_
                 }
                 else if (globalVarTelvaren.senderFiltering)
                 {
-                    // A null From throws here.
-                    if (globalVarTelvaren.senderCondition == "Contains" && mailMessage.From.Address.Contains(globalVarTelvaren.senderValue))
+                    // A message with no sender (null From) is matched as an empty address.
+                    if (globalVarTelvaren.senderCondition == "Contains" && (mailMessage.From?.Address ?? "").Contains(globalVarTelvaren.senderValue))
                     {
                         searchFilter = true;
                     }
-                    else if (globalVarTelvaren.senderCondition == "Doesn't Contains" && !mailMessage.From.Address.Contains(globalVarTelvaren.senderValue))
+                    else if (globalVarTelvaren.senderCondition == "Doesn't Contains" && !(mailMessage.From?.Address ?? "").Contains(globalVarTelvaren.senderValue))
                     {
                         searchFilter = true;
                     }
@@ -2022,7 +2024,6 @@ namespace FenvaZo._0_
                                 if (File.Exists(tempPath + rootFolderName + "\\" + fileName + ".html"))
                                 {
                                     int x = 1;
-                                    fileName = fileName + "(" + x + ")";
                                     while (File.Exists(tempPath + rootFolderName + "\\" + fileName + "(" + x + ").html"))
                                     {
                                         x++;
@@ -2245,7 +2246,6 @@ namespace FenvaZo._0_
                             if (File.Exists(tempPath + rootFolderName + "\\" + fileName + ".html"))
                             {
                                 int x = 1;
-                                fileName = fileName + "(" + x + ")";
                                 while (File.Exists(tempPath + rootFolderName + "\\" + fileName + "(" + x + ").html"))
                                 {
                                     x++;
