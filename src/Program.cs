@@ -66,11 +66,14 @@ namespace FenvaZo._0_
                 return 1;
             }
 
-            Console.CancelKeyPress += (sender, e) =>
+            // Ctrl+C sets stopProcess; the job ends after the message in hand. Mono hands SIGINT to
+            // Console.CancelKeyPress only on a terminal, so the signal itself is waited for.
+            Mono.Unix.UnixSignal interrupt = new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGINT);
+            new Thread(() =>
             {
-                e.Cancel = true;
+                interrupt.WaitOne();
                 globalVarTelvaren.stopProcess = true;
-            };
+            }) { IsBackground = true }.Start();
 
             Exception failure = null;
             Thread worker = new Thread(() =>

@@ -82,7 +82,7 @@ namespace Telvaren.Tests
                 message.Bcc.Add(MailboxAddress.Parse(bcc));
             }
             message.Subject = subject;
-            message.Headers.Add(HeaderId.Date, date);
+            message.Headers.Replace(HeaderId.Date, date);
             BodyBuilder builder = new BodyBuilder { TextBody = body };
             foreach (var attachment in attachments)
             {
@@ -118,7 +118,7 @@ namespace Telvaren.Tests
             Write(Path.Combine(root, "a.eml"), "alice@example.com", "Report", "Hello Bob", cc: "carol@example.com", attachments: new[] { notes, data });
             Write(Path.Combine(root, "b.eml"), null, "", "No sender", date: "Wed, 06 Mar 2024 09:00:00 +0000");
             Write(Path.Combine(root, "Sub", "c.eml"), "dave@example.com", "Sub message", bcc: "boss@example.com", date: "Thu, 07 Mar 2024 10:00:00 +0000");
-            Write(Path.Combine(root, "Sub", "Deep", "d.emlx"), "frank@example.com", "Deep message", date: "Fri, 08 Mar 2024 11:00:00 +0000");
+            Write(Path.Combine(root, "Sub", "Deep", "d.emlx"), "frank@example.com", "Deep message", to: "gina@example.com", date: "Fri, 08 Mar 2024 11:00:00 +0000");
             return root;
         }
     }

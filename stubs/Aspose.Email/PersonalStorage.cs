@@ -59,7 +59,7 @@ namespace Aspose.Email.Storage.Pst
 
     /// <summary>
     /// The record file. Its lines: "PST version", "NAME display name", "FOLDER path" and
-    /// "MESSAGE path flags length" followed by that many bytes of MIME and a newline; a path joins
+    /// "MESSAGE flags length path" followed by that many bytes of MIME and a newline; a path joins
     /// folder names with "/" from the root.
     /// </summary>
     public class PersonalStorage : IDisposable
@@ -155,7 +155,7 @@ namespace Aspose.Email.Storage.Pst
             using (MemoryStream mime = new MemoryStream())
             {
                 message.Mime.WriteTo(mime);
-                storage.Append("MESSAGE " + path + " " + (int)message.Flags + " " + mime.Length + "\n", mime.ToArray());
+                storage.Append("MESSAGE " + (int)message.Flags + " " + mime.Length + " " + path + "\n", mime.ToArray());
             }
         }
     }
