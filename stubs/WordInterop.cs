@@ -13,7 +13,6 @@ namespace Microsoft.Office.Interop.Word
 
     public enum WdViewType
     {
-        wdNormalView = 1,
         wdPrintView = 3,
     }
 

@@ -31,12 +31,9 @@ namespace Aspose.Email.Clients.Exchange.WebService
     public enum ItemChoice
     {
         EmailAddress,
-        PrincipalName,
-        SID,
-        SmtpAddress,
     }
 
-    public interface IEWSClient : IDisposable
+    public interface IEWSClient
     {
         ExchangeMailboxInfo MailboxInfo { get; }
         bool UseSlashAsFolderSeparator { get; set; }
@@ -110,10 +107,6 @@ namespace Aspose.Email.Clients.Exchange.WebService
         public void ImpersonateUser(ItemChoice choice, string address)
         {
             user = address;
-        }
-
-        public void Dispose()
-        {
         }
     }
 }

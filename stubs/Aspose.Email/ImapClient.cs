@@ -1,11 +1,10 @@
 // Replacement for Aspose.Email's IMAP client (Aspose.Email.Clients.Imap), handing on to MailKit.
-using System;
 using MailKit;
 using MailKit.Security;
 
 namespace Aspose.Email.Clients.Imap
 {
-    public class ImapClient : IDisposable
+    public class ImapClient
     {
         readonly MailKit.Net.Imap.ImapClient client = new MailKit.Net.Imap.ImapClient();
 
@@ -47,12 +46,6 @@ namespace Aspose.Email.Clients.Imap
         public string AppendMessage(string folderName, MailMessage message)
         {
             return client.GetFolder(folderName).Append(message.Mime)?.ToString();
-        }
-
-        public void Dispose()
-        {
-            client.Disconnect(true);
-            client.Dispose();
         }
     }
 }

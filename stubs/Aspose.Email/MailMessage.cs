@@ -132,7 +132,7 @@ namespace Aspose.Email
         public HtmlFormatOptions HtmlFormatOptions { get; set; }
     }
 
-    public class MailMessage : IDisposable
+    public class MailMessage
     {
         internal readonly MimeMessage Mime;
 
@@ -279,10 +279,6 @@ namespace Aspose.Email
         static void AppendRow(StringBuilder html, string name, string value)
         {
             html.Append("<tr><th align=\"left\">").Append(name).Append(":</th><td>").Append(WebUtility.HtmlEncode(value)).Append("</td></tr>\n");
-        }
-
-        public void Dispose()
-        {
         }
     }
 }
