@@ -253,7 +253,7 @@ namespace Aspose.Email
             }
             else
             {
-                html.Append("<div style=\"white-space: pre-wrap\">").Append(WebUtility.HtmlEncode(Mime.TextBody ?? "")).Append("</div>");
+                html.Append("<div>").Append(WebUtility.HtmlEncode(Mime.TextBody ?? "").Replace("\r\n", "\n").Replace("\n", "<br>\n")).Append("</div>");
             }
             html.Append('\n');
             TextPart calendar = Mime.BodyParts.OfType<TextPart>().FirstOrDefault(p => p.ContentType.IsMimeType("text", "calendar"));
