@@ -158,17 +158,19 @@ namespace FenvaZo._0_
                     a += n;
                     return values;
                 };
-                Func<string[]> condition = () =>
+                // Sets one of the subject, sender, to, cc and bcc filters from COND TEXT.
+                void condition(ref bool filtering, ref string filterCondition, ref string filterValue)
                 {
                     string[] v = take(2);
                     if (v[0] != "Contains" && v[0] != "Doesn't Contains")
                     {
                         throw new ArgumentException(option + ": COND is Contains or \"Doesn't Contains\".");
                     }
+                    filtering = true;
+                    filterCondition = v[0];
+                    filterValue = v[1];
                     globalVarTelvaren.applyFilter = true;
-                    return v;
-                };
-                string[] c;
+                }
                 switch (option)
                 {
                     case "--name":
@@ -190,34 +192,19 @@ namespace FenvaZo._0_
                         globalVarTelvaren.applyFilter = true;
                         break;
                     case "--subject":
-                        c = condition();
-                        globalVarTelvaren.subjectFiltering = true;
-                        globalVarTelvaren.subjectCondition = c[0];
-                        globalVarTelvaren.subjectValue = c[1];
+                        condition(ref globalVarTelvaren.subjectFiltering, ref globalVarTelvaren.subjectCondition, ref globalVarTelvaren.subjectValue);
                         break;
                     case "--sender":
-                        c = condition();
-                        globalVarTelvaren.senderFiltering = true;
-                        globalVarTelvaren.senderCondition = c[0];
-                        globalVarTelvaren.senderValue = c[1];
+                        condition(ref globalVarTelvaren.senderFiltering, ref globalVarTelvaren.senderCondition, ref globalVarTelvaren.senderValue);
                         break;
                     case "--to":
-                        c = condition();
-                        globalVarTelvaren.reciverFiltering = true;
-                        globalVarTelvaren.reciverCondition = c[0];
-                        globalVarTelvaren.reciverValue = c[1];
+                        condition(ref globalVarTelvaren.reciverFiltering, ref globalVarTelvaren.reciverCondition, ref globalVarTelvaren.reciverValue);
                         break;
                     case "--cc":
-                        c = condition();
-                        globalVarTelvaren.carboncopyFiltering = true;
-                        globalVarTelvaren.carboncopyCondition = c[0];
-                        globalVarTelvaren.carboncopyValue = c[1];
+                        condition(ref globalVarTelvaren.carboncopyFiltering, ref globalVarTelvaren.carboncopyCondition, ref globalVarTelvaren.carboncopyValue);
                         break;
                     case "--bcc":
-                        c = condition();
-                        globalVarTelvaren.blindcopyFiltering = true;
-                        globalVarTelvaren.blindcopyCondition = c[0];
-                        globalVarTelvaren.blindcopyValue = c[1];
+                        condition(ref globalVarTelvaren.blindcopyFiltering, ref globalVarTelvaren.blindcopyCondition, ref globalVarTelvaren.blindcopyValue);
                         break;
                     case "--with-attachments":
                     case "--without-attachments":
