@@ -1679,7 +1679,7 @@ namespace FenvaZo._0_
                             break;
                         }
                         // The first loose file creates the root mbox. Each later one opens it
-                        // again with a new writer.
+                        // again for appending with a new writer.
                         if (!File.Exists(savePath + rootFolderName + ".mbox"))
                         {
                             using (Stream stream = new FileStream(savePath + rootFolderName + ".mbox", FileMode.Create))
@@ -1697,7 +1697,7 @@ namespace FenvaZo._0_
                         }
                         else
                         {
-                            using (Stream stream = new FileStream(savePath + rootFolderName + ".mbox", FileMode.Open))
+                            using (Stream stream = new FileStream(savePath + rootFolderName + ".mbox", FileMode.Append))
                             using (MboxStorageWriter writer = new MboxrdStorageWriter(stream, true))
                             {
                                 mailMessage = MailMessage.Load(i);

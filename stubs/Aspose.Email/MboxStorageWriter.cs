@@ -40,7 +40,7 @@ namespace Aspose.Email.Storage.Mbox
         }
 
         /// <summary>
-        /// Adds at the stream's end a "From " line, the message with every line that starts with
+        /// Writes at the stream's position a "From " line, the message with every line that starts with
         /// ">*From " quoted by one more ">", and a blank line.
         /// </summary>
         public override void WriteMessage(MailMessage message)
@@ -58,7 +58,6 @@ namespace Aspose.Email.Storage.Mbox
             string sender = message.Mime.From.Mailboxes.Select(m => m.Address).FirstOrDefault() ?? "MAILER-DAEMON";
             string fromLine = "From " + sender + " " + date.ToString("ddd MMM ", CultureInfo.InvariantCulture) + date.Day.ToString().PadLeft(2) + date.ToString(" HH:mm:ss yyyy", CultureInfo.InvariantCulture) + "\n";
             byte[] data = bytes.GetBytes(fromLine + text + "\n");
-            stream.Seek(0, SeekOrigin.End);
             stream.Write(data, 0, data.Length);
         }
     }
