@@ -2112,11 +2112,16 @@ namespace FenvaZo._0_
                                                 }
                                                 catch { }
                                             }
+                                            else
+                                            {
+                                                File.Move(pdfFile, savePath + folderPath + "\\" + fileName + ".pdf");
+                                            }
                                         }
                                         else
                                         {
-                                            // Without an Attachments folder in the output, the
-                                            // body PDF is moved there unchanged.
+                                            // Without an Attachments folder in the output, or
+                                            // without PDFs in it, the body PDF is moved there
+                                            // unchanged.
                                             File.Move(pdfFile, savePath + folderPath + "\\" + fileName + ".pdf");
                                         }
                                     }
@@ -2322,6 +2327,10 @@ namespace FenvaZo._0_
                                                 Directory.Delete(savePath + rootFolderName + "\\Attachments", true);
                                             }
                                             catch { }
+                                        }
+                                        else
+                                        {
+                                            File.Move(pdfFile, savePath + rootFolderName + "\\" + fileName + ".pdf");
                                         }
                                     }
                                     else

@@ -139,7 +139,9 @@ namespace Telvaren.Tests
         {
             string folder = Start.Folder();
             Tree(folder);
-            string loose = Mail.Write(Path.Combine(folder, "Loose", "x.eml"), "erin@example.com", "Loose one", "Loose body");
+            // A type that gives no PDF leaves an empty Attachments folder; the body still comes out.
+            File.WriteAllText(Path.Combine(folder, "data.csv"), "1,2");
+            string loose = Mail.Write(Path.Combine(folder, "Loose", "x.eml"), "erin@example.com", "Loose one", "Loose body", attachments: Path.Combine(folder, "data.csv"));
             string output = Start.Job("PDF", Path.Combine(folder, "out"), Path.Combine(folder, "Inbox"), loose, "--single-pdf", "--attach", "append");
             Assert.Equal(new[] { "Inbox/Inbox.pdf", "Inbox/Sub/Sub.pdf", "Loose/Loose.pdf" }, Start.Files(output));
             string inbox = Text(Path.Combine(output, "Inbox/Inbox.pdf"));
