@@ -206,6 +206,7 @@ namespace FenvaZo._0_
                                         // "Archive(2).pst" and so on. The store display name is
                                         // set to the root name so all parts show the same name.
                                         pstSerial += 1;
+                                        personalStorage.Dispose();
                                         personalStorage = PersonalStorage.Create(savePath + tempPstName + "(" + pstSerial + ").pst", Aspose.Email.Storage.Pst.FileFormatVersion.Unicode);
                                         personalStorage.Store.ChangeDisplayName(rootFolderName);
                                         saveFolderInfo = personalStorage.CreatePredefinedFolder("Inbox", Aspose.Email.Storage.Pst.StandardIpmFolder.Inbox);
@@ -277,6 +278,7 @@ namespace FenvaZo._0_
                                 if (Convert.ToDouble(pstFile.Length) >= maxLength)
                                 {
                                     pstSerial += 1;
+                                    personalStorage.Dispose();
                                     personalStorage = PersonalStorage.Create(savePath + tempPstName + "(" + pstSerial + ").pst", Aspose.Email.Storage.Pst.FileFormatVersion.Unicode);
                                     personalStorage.Store.ChangeDisplayName(rootFolderName);
                                     saveFolderInfo = personalStorage.CreatePredefinedFolder("Inbox", Aspose.Email.Storage.Pst.StandardIpmFolder.Inbox);
