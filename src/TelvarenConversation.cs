@@ -2080,6 +2080,7 @@ namespace FenvaZo._0_
                                     if (result == 1)
                                     {
                                         //If result = 1 then some error occurs.
+                                        globalVarTelvaren.processComplete = true;
                                         return;
                                     }
                                     // In single-PDF mode, the body PDF is first written into temp,
@@ -2142,6 +2143,7 @@ namespace FenvaZo._0_
                                     if (result == 1)
                                     {
                                         //If result = 1 then some error occurs.
+                                        globalVarTelvaren.processComplete = true;
                                         return;
                                     }
                                     pdfFile = savePath + folderPath + "\\" + fileName + ".pdf";
@@ -2302,6 +2304,7 @@ namespace FenvaZo._0_
                                 if (result == 1)
                                 {
                                     //If result = 1 then some error occurs.
+                                    globalVarTelvaren.processComplete = true;
                                     return;
                                 }
                                 pdfFile = attachPath + fileName + ".pdf";
@@ -2354,6 +2357,7 @@ namespace FenvaZo._0_
                                 if (result == 1)
                                 {
                                     //If result = 1 then some error occurs.
+                                    globalVarTelvaren.processComplete = true;
                                     return;
                                 }
                                 pdfFile = savePath + rootFolderName + "\\" + fileName + ".pdf";
