@@ -1869,11 +1869,12 @@ namespace FenvaZo._0_
                 }
                 else if (globalVarTelvaren.carboncopyFiltering)
                 {
-                    if (globalVarTelvaren.carboncopyCondition == "Contains" && mailMessage.CC.Contains(globalVarTelvaren.carboncopyValue))
+                    // CC and BCC match like the recipient filter, against the collection's text.
+                    if (globalVarTelvaren.carboncopyCondition == "Contains" && mailMessage.CC.ToString().Contains(globalVarTelvaren.carboncopyValue))
                     {
                         searchFilter = true;
                     }
-                    else if (globalVarTelvaren.carboncopyCondition == "Doesn't Contains" && !mailMessage.CC.Contains(globalVarTelvaren.carboncopyValue))
+                    else if (globalVarTelvaren.carboncopyCondition == "Doesn't Contains" && !mailMessage.CC.ToString().Contains(globalVarTelvaren.carboncopyValue))
                     {
                         searchFilter = true;
                     }
@@ -1882,11 +1883,11 @@ namespace FenvaZo._0_
                 }
                 else if (globalVarTelvaren.blindcopyFiltering)
                 {
-                    if (globalVarTelvaren.blindcopyCondition == "Contains" && mailMessage.Bcc.Contains(globalVarTelvaren.blindcopyValue))
+                    if (globalVarTelvaren.blindcopyCondition == "Contains" && mailMessage.Bcc.ToString().Contains(globalVarTelvaren.blindcopyValue))
                     {
                         searchFilter = true;
                     }
-                    else if (globalVarTelvaren.blindcopyCondition == "Doesn't Contains" && !mailMessage.Bcc.Contains(globalVarTelvaren.blindcopyValue))
+                    else if (globalVarTelvaren.blindcopyCondition == "Doesn't Contains" && !mailMessage.Bcc.ToString().Contains(globalVarTelvaren.blindcopyValue))
                     {
                         searchFilter = true;
                     }

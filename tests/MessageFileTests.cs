@@ -89,8 +89,8 @@ namespace Telvaren.Tests
         [InlineData("Inbox/Report.eml|Inbox/Sub/Deep/Deep message.eml|Inbox/Sub/Sub message.eml", "--sender", "Contains", "example.com")]
         [InlineData("Inbox/Sub/Deep/Deep message.eml|Inbox/Sub/Sub message.eml|Inbox/Subject.eml", "--sender", "Doesn't Contains", "alice")]
         [InlineData("Inbox/Report.eml|Inbox/Sub/Sub message.eml|Inbox/Subject.eml", "--to", "Contains", "bob")]
-        [InlineData("Inbox/Report.eml", "--cc", "Contains", "carol@example.com")]
-        [InlineData("Inbox/Report.eml|Inbox/Sub/Deep/Deep message.eml|Inbox/Subject.eml", "--bcc", "Doesn't Contains", "boss@example.com")]
+        [InlineData("Inbox/Report.eml", "--cc", "Contains", "carol")]
+        [InlineData("Inbox/Report.eml|Inbox/Sub/Deep/Deep message.eml|Inbox/Subject.eml", "--bcc", "Doesn't Contains", "boss")]
         [InlineData("Inbox/Report.eml", "--with-attachments")]
         [InlineData("Inbox/Sub/Deep/Deep message.eml|Inbox/Sub/Sub message.eml|Inbox/Subject.eml", "--without-attachments")]
         public void FiltersKeepOnlyTheMatchingMessages(string expected, params string[] filter)

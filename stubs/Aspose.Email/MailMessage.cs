@@ -43,12 +43,6 @@ namespace Aspose.Email
             AddRange(list.Mailboxes.Select(m => new MailAddress(m.Address, m.Name)));
         }
 
-        /// <summary>Whether one of the addresses is this one (addresses compare without case).</summary>
-        public bool Contains(string address)
-        {
-            return this.Any(m => string.Equals(m.Address, address, StringComparison.OrdinalIgnoreCase));
-        }
-
         public override string ToString()
         {
             return string.Join(", ", this.Select(m => m.ToString()));
