@@ -2651,7 +2651,7 @@ namespace FenvaZo._0_
 
         /// <summary>
         /// Uploads each message to the IMAP mailbox held in imapClient, mirroring the folder tree.
-        /// Failed appends are ignored but still counted.
+        /// Failed appends are ignored and not counted.
         /// </summary>
         public static void TelvarenGmailRestore()
         {
@@ -2721,9 +2721,9 @@ namespace FenvaZo._0_
                                 try
                                 {
                                     globalVarTelvaren.imapClient.AppendMessage(folderPath, mailMessage);
+                                    globalVarTelvaren.fileCount += 1;
                                 }
                                 catch { }
-                                globalVarTelvaren.fileCount += 1;
                                 itemsCount += 1;
                             }
                         }
@@ -2742,9 +2742,9 @@ namespace FenvaZo._0_
                             try
                             {
                                 globalVarTelvaren.imapClient.AppendMessage(rootFolderName, mailMessage);
+                                globalVarTelvaren.fileCount += 1;
                             }
                             catch { }
-                            globalVarTelvaren.fileCount += 1;
                             itemsCount += 1;
                         }
                     }
@@ -2759,7 +2759,7 @@ namespace FenvaZo._0_
 
         /// <summary>
         /// Uploads messages to an Exchange mailbox over EWS. It creates a folder for each root
-        /// under the mailbox root, with subfolders below it. Failed appends are ignored but still
+        /// under the mailbox root, with subfolders below it. Failed appends are ignored and not
         /// counted.
         /// </summary>
         public static void TelvarenOutlookRestore()
@@ -2844,6 +2844,9 @@ namespace FenvaZo._0_
                             // name ends it at once. Otherwise every folder with children is
                             // searched, and the last match found anywhere below wins, so folders
                             // with the same name at different depths can be confused.
+                            // Without a match no folder is set, and the messages are not
+                            // appended.
+                            exchngeFolderInfo = null;
                             mailFolders = globalVarTelvaren.iewsClient.ListSubFolders(tempFolderInfo.Uri);
                             foreach (var m in mailFolders)
                             {
@@ -2877,9 +2880,9 @@ namespace FenvaZo._0_
                                 try
                                 {
                                     globalVarTelvaren.iewsClient.AppendMessage(exchngeFolderInfo.Uri, mailMessage);
+                                    globalVarTelvaren.fileCount += 1;
                                 }
                                 catch { }
-                                globalVarTelvaren.fileCount += 1;
                                 itemsCount += 1;
                             }
                         }
@@ -2899,9 +2902,9 @@ namespace FenvaZo._0_
                             {
                                 // Loose files go into the root folder for this entry.
                                 globalVarTelvaren.iewsClient.AppendMessage(tempFolderInfo.Uri, mailMessage);
+                                globalVarTelvaren.fileCount += 1;
                             }
                             catch { }
-                            globalVarTelvaren.fileCount += 1;
                             itemsCount += 1;
                         }
                     }
@@ -3016,6 +3019,7 @@ namespace FenvaZo._0_
                                 iewsClient.CreateFolder(tempFolderInfo.Uri, folderPath);
                             }
                             catch { }
+                            exchngeFolderInfo = null;
                             mailFolders = iewsClient.ListSubFolders(tempFolderInfo.Uri);
                             foreach (var m in mailFolders)
                             {
@@ -3049,9 +3053,9 @@ namespace FenvaZo._0_
                                 try
                                 {
                                     iewsClient.AppendMessage(exchngeFolderInfo.Uri, mailMessage);
+                                    globalVarTelvaren.fileCount += 1;
                                 }
                                 catch { }
-                                globalVarTelvaren.fileCount += 1;
                                 itemsCount += 1;
                             }
                         }
@@ -3070,9 +3074,9 @@ namespace FenvaZo._0_
                             try
                             {
                                 iewsClient.AppendMessage(tempFolderInfo.Uri, mailMessage);
+                                globalVarTelvaren.fileCount += 1;
                             }
                             catch { }
-                            globalVarTelvaren.fileCount += 1;
                             itemsCount += 1;
                         }
                     }

@@ -29,6 +29,11 @@ namespace Telvaren.Tests
             Assert.Equal(once, Mailbox(mailbox, "me@example.com"));
             Start.Job(args);
             Assert.Equal(once.SelectMany(m => new[] { m, m }), Mailbox(mailbox, "me@example.com"));
+            // A folder the mailbox refuses (a file stands in its way): its messages go nowhere else and are not counted.
+            args[5] = Path.Combine(folder, "refused");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(args[5], "me@example.com", "Inbox")).FullName, "Sub"), "");
+            Assert.Contains("Inbox, 2 of 4", Start.Run(args).Output);
+            Assert.Equal(new[] { "Inbox: ", "Inbox: Report", "Loose: Loose" }, Mailbox(args[5], "me@example.com"));
         }
 
         [Fact]
