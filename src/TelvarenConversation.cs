@@ -2588,17 +2588,18 @@ namespace FenvaZo._0_
         /// <summary>
         /// Rewrites "&lt;filePath&gt;&lt;htmlfileName&gt;.pdf" in place, with every file in
         /// attchPath embedded as a PDF file attachment, then deletes those files. Reading from a
-        /// temp copy lets the original path be overwritten at the end. Any exception is swallowed
-        /// and the PDF stays as it was.
+        /// temp copy lets the original path be overwritten at the end. Any exception is swallowed,
+        /// the reader and the temp copy are released, and the PDF stays as it was.
         /// </summary>
         public static void MergeAttachment(string filePath, string htmlfileName, string attchPath)
         {
+            iTextSharp.text.pdf.PdfReader reader = null;
             try
             {
                 // File.Copy without overwrite throws if the temp copy already exists. The catch
                 // then leaves the PDF unchanged.
                 File.Copy(filePath + htmlfileName + ".pdf", tempPath + htmlfileName + ".pdf");
-                iTextSharp.text.pdf.PdfReader reader = new iTextSharp.text.pdf.PdfReader(tempPath + htmlfileName + ".pdf");
+                reader = new iTextSharp.text.pdf.PdfReader(tempPath + htmlfileName + ".pdf");
                 iTextSharp.text.Document document = new iTextSharp.text.Document();
                 MemoryStream fs = new MemoryStream();
                 iTextSharp.text.pdf.PdfWriter writer = iTextSharp.text.pdf.PdfWriter.GetInstance(document, fs);
@@ -2646,7 +2647,11 @@ namespace FenvaZo._0_
                 {
                     File.Delete(item);
                 }
-            }catch { }
+            }catch
+            {
+                reader?.Close();
+                File.Delete(tempPath + htmlfileName + ".pdf");
+            }
         }
 
         /// <summary>
