@@ -2557,14 +2557,14 @@ namespace FenvaZo._0_
                 }
                 else if (fileFormat == ".txt")
                 {
-                    // The text is handed to the HTML-to-PDF generator as HTML, so it is rendered
-                    // as markup and line breaks collapse like any HTML whitespace.
+                    // The text is handed to the HTML-to-PDF generator escaped in a preformatted
+                    // block, so its line breaks and bracketed text stay as they are.
                     string txtFile = atchFile;
                     string txtpdfFile = null;
                     txtpdfFile = savePath + attchPath + "/" + fileName + ".pdf";
                     string rawTxt = File.ReadAllText(txtFile);
                     NReco.PdfGenerator.HtmlToPdfConverter HtmlToPdf = new NReco.PdfGenerator.HtmlToPdfConverter();
-                    byte[] pdfBytes = HtmlToPdf.GeneratePdf(rawTxt);
+                    byte[] pdfBytes = HtmlToPdf.GeneratePdf("<pre style=\"white-space: pre-wrap\">" + System.Net.WebUtility.HtmlEncode(rawTxt) + "</pre>");
                     File.WriteAllBytes(txtpdfFile, pdfBytes);
                 }
                 else if (fileFormat == ".png" || fileFormat == ".PNG" || fileFormat == ".jpg" || fileFormat == ".JPG" || fileFormat == ".gif" || fileFormat == ".GIF" || fileFormat == ".ico" || fileFormat == ".ICO"
