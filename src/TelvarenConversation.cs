@@ -2772,7 +2772,6 @@ namespace FenvaZo._0_
             License license = new License();
             license.SetLicense("Aspose.Email.lic");
             folderPos = 0;
-            string tempName;
             Aspose.Email.Clients.Exchange.ExchangeFolderInfo tempFolderInfo = null;
             Aspose.Email.Clients.Exchange.ExchangeFolderInfoCollection mailFolders = null;
             savePath = globalVarTelvaren.outputPath + "\\" + System.Windows.Forms.Application.ProductName + "_" + DateTime.Now.ToString("dd-MM-yy HH-mm-ss-tt") + "\\" + globalVarTelvaren.outputFormat + "/";
@@ -2837,32 +2836,30 @@ namespace FenvaZo._0_
                         else
                         {
                             // Example: root "C:\Mail\Archive" and entry "C:\Mail\Archive/2019/Q1"
-                            // give the path "2019/Q1" and the leaf name "Q1".
+                            // give the path "2019/Q1".
                             folderPath = i.Replace(item + "/", "");
-                            tempName = i.Substring(i.LastIndexOf("/") + 1);
                             try
                             {
                                 globalVarTelvaren.iewsClient.CreateFolder(tempFolderInfo.Uri, folderPath);
                             }
                             catch { }
-                            // The search matches display names only. A direct child with the leaf
-                            // name ends it at once. Otherwise every folder with children is
-                            // searched, and the last match found anywhere below wins, so folders
-                            // with the same name at different depths can be confused.
+                            // The search follows the path's display names: a direct child named
+                            // as the whole path ends it at once; otherwise the child named as the
+                            // path's first part is searched for the rest.
                             // Without a match no folder is set, and the messages are not
                             // appended.
                             exchngeFolderInfo = null;
                             mailFolders = globalVarTelvaren.iewsClient.ListSubFolders(tempFolderInfo.Uri);
                             foreach (var m in mailFolders)
                             {
-                                if (tempName == m.DisplayName)
+                                if (folderPath == m.DisplayName)
                                 {
                                     exchngeFolderInfo = m;
                                     break;
                                 }
-                                if (m.ChildFolderCount > 0)//check if this folder has childs
+                                if (m.ChildFolderCount > 0 && folderPath.StartsWith(m.DisplayName + "/"))//check if this folder has childs
                                 {
-                                    subFolderChecking(m, tempName);
+                                    subFolderChecking(m, folderPath.Substring(m.DisplayName.Length + 1));
                                 }
                             }
                         }
@@ -2923,9 +2920,9 @@ namespace FenvaZo._0_
         }
 
         /// <summary>
-        /// Depth-first search below folderInfo for a folder named folderName, storing each match in
-        /// exchngeFolderInfo. It does not stop at the first match. It costs one ListSubFolders call
-        /// per folder that has children.
+        /// Search below folderInfo for the folder at the path folderName ("2019/Q1"), storing the
+        /// match in exchngeFolderInfo. It descends only into the child named as the path's first
+        /// part, at one ListSubFolders call a level.
         /// </summary>
         public static void subFolderChecking(Aspose.Email.Clients.Exchange.ExchangeFolderInfo folderInfo, string folderName)
         {
@@ -2936,9 +2933,9 @@ namespace FenvaZo._0_
                 {
                     exchngeFolderInfo = m;
                 }
-                if (m.ChildFolderCount > 0)//check if this folder has childs
+                if (m.ChildFolderCount > 0 && folderName.StartsWith(m.DisplayName + "/"))//check if this folder has childs
                 {
-                    subFolderChecking(m, folderName);
+                    subFolderChecking(m, folderName.Substring(m.DisplayName.Length + 1));
                 }
             }
         }
@@ -2952,7 +2949,6 @@ namespace FenvaZo._0_
             License license = new License();
             license.SetLicense("Aspose.Email.lic");
             folderPos = 0;
-            string tempName;
             Aspose.Email.Clients.Exchange.ExchangeFolderInfo tempFolderInfo = null;
             Aspose.Email.Clients.Exchange.ExchangeFolderInfoCollection mailFolders = null;
             savePath = globalVarTelvaren.outputPath + "\\" + System.Windows.Forms.Application.ProductName + "_" + DateTime.Now.ToString("dd-MM-yy HH-mm-ss-tt") + "\\" + globalVarTelvaren.outputFormat + "/";
@@ -3018,7 +3014,6 @@ namespace FenvaZo._0_
                         else
                         {
                             folderPath = i.Replace(item + "/", "");
-                            tempName = i.Substring(i.LastIndexOf("/") + 1);
                             try
                             {
                                 iewsClient.CreateFolder(tempFolderInfo.Uri, folderPath);
@@ -3028,14 +3023,14 @@ namespace FenvaZo._0_
                             mailFolders = iewsClient.ListSubFolders(tempFolderInfo.Uri);
                             foreach (var m in mailFolders)
                             {
-                                if (tempName == m.DisplayName)
+                                if (folderPath == m.DisplayName)
                                 {
                                     exchngeFolderInfo = m;
                                     break;
                                 }
-                                if (m.ChildFolderCount > 0)//check if this folder has childs
+                                if (m.ChildFolderCount > 0 && folderPath.StartsWith(m.DisplayName + "/"))//check if this folder has childs
                                 {
-                                    subFolderCheckingAdmin(m, tempName);
+                                    subFolderCheckingAdmin(m, folderPath.Substring(m.DisplayName.Length + 1));
                                 }
                             }
                         }
@@ -3107,9 +3102,9 @@ namespace FenvaZo._0_
                 {
                     exchngeFolderInfo = m;
                 }
-                if (m.ChildFolderCount > 0)//check if this folder has childs
+                if (m.ChildFolderCount > 0 && folderName.StartsWith(m.DisplayName + "/"))//check if this folder has childs
                 {
-                    subFolderCheckingAdmin(m, folderName);
+                    subFolderCheckingAdmin(m, folderName.Substring(m.DisplayName.Length + 1));
                 }
             }
         }

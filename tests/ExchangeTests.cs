@@ -24,7 +24,9 @@ namespace Telvaren.Tests
             string mailbox = Path.Combine(folder, "mailbox");
             string loose = Mail.Write(Path.Combine(folder, "Loose", "x.eml"), "x@example.com", "Loose");
             string[] args = { "OUTLOOK", Path.Combine(folder, "out"), Mail.Tree(folder), loose, "--ews", mailbox, "me@example.com", "secret" };
-            string[] once = { "Inbox/Sub/Deep: Deep message", "Inbox/Sub: Sub message", "Inbox: ", "Inbox: Report", "Loose: Loose" };
+            // A folder named as one deeper down (Inbox/Deep beside Inbox/Sub/Deep) keeps its own messages.
+            Mail.Write(Path.Combine(folder, "Inbox", "Deep", "e.eml"), "e@example.com", "Top deep");
+            string[] once = { "Inbox/Deep: Top deep", "Inbox/Sub/Deep: Deep message", "Inbox/Sub: Sub message", "Inbox: ", "Inbox: Report", "Loose: Loose" };
             Start.Job(args);
             Assert.Equal(once, Mailbox(mailbox, "me@example.com"));
             Start.Job(args);
@@ -32,8 +34,8 @@ namespace Telvaren.Tests
             // A folder the mailbox refuses (a file stands in its way): its messages go nowhere else and are not counted.
             args[5] = Path.Combine(folder, "refused");
             File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(args[5], "me@example.com", "Inbox")).FullName, "Sub"), "");
-            Assert.Contains("Inbox, 2 of 4", Start.Run(args).Output);
-            Assert.Equal(new[] { "Inbox: ", "Inbox: Report", "Loose: Loose" }, Mailbox(args[5], "me@example.com"));
+            Assert.Contains("Inbox, 3 of 5", Start.Run(args).Output);
+            Assert.Equal(new[] { "Inbox/Deep: Top deep", "Inbox: ", "Inbox: Report", "Loose: Loose" }, Mailbox(args[5], "me@example.com"));
         }
 
         [Fact]
