@@ -40,8 +40,8 @@ namespace Aspose.Email.Storage.Mbox
         }
 
         /// <summary>
-        /// Writes at the stream's position a "From " line, the message with every line that starts with
-        /// ">*From " quoted by one more ">", and a blank line.
+        /// Writes at the stream's position a "From " line, the message with every line that starts
+        /// with ">*From " quoted by one more ">", and a blank line.
         /// </summary>
         public override void WriteMessage(MailMessage message)
         {
