@@ -46,10 +46,10 @@ namespace FenvaZo._0_
         {
             License license = new License();
             license.SetLicense("Aspose.Email.lic");
-            string tempPstName = default(string);
+            string tempPstName = null;
             folderPos = 0;
             int pstSerial = 0;
-            FileInfo pstFile = default(FileInfo);
+            FileInfo pstFile = null;
             PersonalStorage personalStorage = null;
 
             Aspose.Email.Storage.Pst.FolderInfo saveFolderInfo = null;
@@ -196,11 +196,11 @@ namespace FenvaZo._0_
                                     }
                                     else if (globalVarTelvaren.splitSize.Contains("GB"))
                                     {
-                                        maxLength = (Convert.ToDouble(globalVarTelvaren.splitSize.Replace(" GB", "")) * 1024 * 1024 * 1024);
+                                        maxLength = Convert.ToDouble(globalVarTelvaren.splitSize.Replace(" GB", "")) * 1024 * 1024 * 1024;
                                     }
                                     // The check runs before each message is added, so a part can
                                     // pass the limit by up to one message.
-                                    if (Convert.ToDouble(pstFile.Length) >= maxLength)
+                                    if (pstFile.Length >= maxLength)
                                     {
                                         // Parts after the first are named "Archive(1).pst",
                                         // "Archive(2).pst" and so on. The store display name is
@@ -273,9 +273,9 @@ namespace FenvaZo._0_
                                 }
                                 else if (globalVarTelvaren.splitSize.Contains("GB"))
                                 {
-                                    maxLength = (Convert.ToDouble(globalVarTelvaren.splitSize.Replace(" GB", "")) * 1024 * 1024 * 1024);
+                                    maxLength = Convert.ToDouble(globalVarTelvaren.splitSize.Replace(" GB", "")) * 1024 * 1024 * 1024;
                                 }
-                                if (Convert.ToDouble(pstFile.Length) >= maxLength)
+                                if (pstFile.Length >= maxLength)
                                 {
                                     pstSerial += 1;
                                     personalStorage.Dispose();
@@ -1640,8 +1640,7 @@ namespace FenvaZo._0_
                         }
 
                         //extract all mail files
-                        string[] emlFiles;
-                        emlFiles = Directory.GetFiles(i, "*.*").Where(s => s.EndsWith(".eml") || s.EndsWith(".emlx")).ToArray();
+                        string[] emlFiles = Directory.GetFiles(i, "*.*").Where(s => s.EndsWith(".eml") || s.EndsWith(".emlx")).ToArray();
 
                         // FileMode.Create truncates an mbox of the same name. Breaking out of the
                         // loop still passes through the using blocks, so the writer and stream are
@@ -1734,7 +1733,7 @@ namespace FenvaZo._0_
             // so only the date part remains. Example: en-US "3/5/2024 2:07:09 PM" becomes
             // "3/5/2024"; en-GB "05/03/2024 14:07:09" becomes "05/03/2024". A date string with no
             // space makes IndexOf return -1, and Substring then throws.
-            mailDate = mailDate.Substring(0, mailDate.IndexOf(@" "));
+            mailDate = mailDate.Substring(0, mailDate.IndexOf(" "));
             
             // An empty subject becomes the literal "Subject". This check does not cover a null
             // subject.
@@ -1764,7 +1763,7 @@ namespace FenvaZo._0_
             if (globalVarTelvaren.nameFormat == "Subject + Date(DD - MM - YYYY)")
             {
                 mailDate = s[0] + "-" + s[1] + "-" + s[2];
-                mailSubject = (mailSubject + "_" + mailDate);
+                mailSubject = mailSubject + "_" + mailDate;
             }
             else if (globalVarTelvaren.nameFormat == "From + Subject + Date(YYYY - MM - DD)")
             {
@@ -1772,7 +1771,7 @@ namespace FenvaZo._0_
                 // "<sender>_Report_2024-03-05". The sender text goes in as passed and is not run
                 // through clean().
                 mailDate = s[2] + "-" + s[1] + "-" + s[0];
-                mailSubject = (mailFrom + "_" + mailSubject + "_" + mailDate);
+                mailSubject = mailFrom + "_" + mailSubject + "_" + mailDate;
             }
             else if (globalVarTelvaren.nameFormat == "Date(DD - MM - YYYY) + From + Subject")
             {
@@ -1782,13 +1781,13 @@ namespace FenvaZo._0_
             else if (globalVarTelvaren.nameFormat == "Date(YYYY - MM - DD) + From + Subject")
             {
                 mailDate = s[2] + "-" + s[1] + "-" + s[0];
-                mailSubject = (mailDate + "_" + mailFrom + "_" + mailSubject);
+                mailSubject = mailDate + "_" + mailFrom + "_" + mailSubject;
             }
             else if (globalVarTelvaren.nameFormat == "Date(MM - DD - YYYY) + From + Subject")
             {
                 // Swaps the first two parts, so ["05","03","2024"] becomes "03-05-2024".
                 mailDate = s[1] + "-" + s[0] + "-" + s[2];
-                mailSubject = mailDate + "_" + mailFrom + "_"  + mailSubject;
+                mailSubject = mailDate + "_" + mailFrom + "_" + mailSubject;
             }
             else if (globalVarTelvaren.nameFormat == "Date(YYYY - MM - DD) + Subject")
             {
@@ -2074,9 +2073,8 @@ namespace FenvaZo._0_
                                 }
                                 if (globalVarTelvaren.singlePdf)
                                 {
-                                    int result;
                                     //Initialize Word process with the first free port.
-                                    result = useOffice.InitWord();
+                                    int result = useOffice.InitWord();
 
                                     if (result == 1)
                                     {
@@ -2137,9 +2135,8 @@ namespace FenvaZo._0_
                                 }
                                 else
                                 {//only Body pdf creation
-                                    int result;
                                     //Initialize Word process with the first free port.
-                                    result = useOffice.InitWord();
+                                    int result = useOffice.InitWord();
 
                                     if (result == 1)
                                     {
@@ -2298,9 +2295,8 @@ namespace FenvaZo._0_
                             // as the target.
                             if (globalVarTelvaren.singlePdf)
                             {
-                                int result;
                                 //Initialize Word process with the first free port.
-                                result = useOffice.InitWord();
+                                int result = useOffice.InitWord();
 
                                 if (result == 1)
                                 {
@@ -2351,9 +2347,8 @@ namespace FenvaZo._0_
                             }
                             else
                             {
-                                int result;
                                 //Initialize Word process with the first free port.
-                                result = useOffice.InitWord();
+                                int result = useOffice.InitWord();
 
                                 if (result == 1)
                                 {
@@ -2448,8 +2443,6 @@ namespace FenvaZo._0_
                 string pdfFile;
                 if (fileFormat == ".doc") //doc,docx
                 {
-                    FileInfo htmlfile = new FileInfo(atchFile);
-                    pdfFile = null;
                     pdfFile = savePath + attchPath + "/" + fileName + ".pdf";
                     //Initialize Word process with the first free port.
                     result = useOffice.InitWord();
@@ -2466,8 +2459,6 @@ namespace FenvaZo._0_
                 }
                 else if (fileFormat == ".docx")
                 {
-                    FileInfo htmlfile = new FileInfo(atchFile);
-                    pdfFile = null;
                     pdfFile = savePath + attchPath + "/" + fileName + ".pdf";
                     //Initialize Word process with the first free port.
                     result = useOffice.InitWord();
@@ -2482,7 +2473,6 @@ namespace FenvaZo._0_
                 }
                 else if (fileFormat == ".xls")
                 {
-                    pdfFile = null;
                     pdfFile = savePath + attchPath + "/" + fileName + ".pdf";
                     //Initialize Word process with the first free port.
                     result = useOffice.InitWord();
@@ -2497,7 +2487,6 @@ namespace FenvaZo._0_
                 }
                 else if (fileFormat == ".xlsx")
                 {
-                    pdfFile = null;
                     pdfFile = savePath + attchPath + "/" + fileName + ".pdf";
                     //Initialize Word process with the first free port.
                     result = useOffice.InitWord();
@@ -2512,7 +2501,6 @@ namespace FenvaZo._0_
                 }
                 else if (fileFormat == ".ppt")
                 {
-                    pdfFile = null;
                     pdfFile = savePath + attchPath + "/" + fileName + ".pdf";
                     //Initialize Word process with the first free port.
                     result = useOffice.InitWord();
@@ -2527,7 +2515,6 @@ namespace FenvaZo._0_
                 }
                 else if (fileFormat == ".pptx")
                 {
-                    pdfFile = null;
                     pdfFile = savePath + attchPath + "/" + fileName + ".pdf";
                     //Initialize Word process with the first free port.
                     result = useOffice.InitWord();
@@ -2542,7 +2529,6 @@ namespace FenvaZo._0_
                 }
                 else if (fileFormat == ".html")
                 {
-                    pdfFile = null;
                     pdfFile = savePath + attchPath + "/" + fileName + ".pdf";
                     //Initialize Word process with the first free port.
                     result = useOffice.InitWord();
@@ -2559,18 +2545,15 @@ namespace FenvaZo._0_
                 {
                     // The text is handed to the HTML-to-PDF generator escaped in a preformatted
                     // block, so its line breaks and bracketed text stay as they are.
-                    string txtFile = atchFile;
-                    string txtpdfFile = null;
-                    txtpdfFile = savePath + attchPath + "/" + fileName + ".pdf";
-                    string rawTxt = File.ReadAllText(txtFile);
+                    pdfFile = savePath + attchPath + "/" + fileName + ".pdf";
+                    string rawTxt = File.ReadAllText(atchFile);
                     NReco.PdfGenerator.HtmlToPdfConverter HtmlToPdf = new NReco.PdfGenerator.HtmlToPdfConverter();
                     byte[] pdfBytes = HtmlToPdf.GeneratePdf("<pre style=\"white-space: pre-wrap\">" + System.Net.WebUtility.HtmlEncode(rawTxt) + "</pre>");
-                    File.WriteAllBytes(txtpdfFile, pdfBytes);
+                    File.WriteAllBytes(pdfFile, pdfBytes);
                 }
                 else if (fileFormat == ".png" || fileFormat == ".PNG" || fileFormat == ".jpg" || fileFormat == ".JPG" || fileFormat == ".gif" || fileFormat == ".GIF" || fileFormat == ".ico" || fileFormat == ".ICO"
                     || fileFormat == ".tiff" || fileFormat == ".TIFF")
                 {
-                    pdfFile = null;
                     pdfFile = savePath + attchPath + "/" + fileName + ".pdf";
                     result = pdfVision.ConvertImageFileToPDFFile(atchFile, pdfFile);
                 }
