@@ -1350,7 +1350,7 @@ namespace FenvaZo._0_
             savePath = globalVarTelvaren.outputPath + "\\" + System.Windows.Forms.Application.ProductName + "_" + DateTime.Now.ToString("dd-MM-yy HH-mm-ss-tt") + "\\" + globalVarTelvaren.outputFormat + "/";
             Directory.CreateDirectory(savePath);
             Directory.CreateDirectory(tempPath);
-            FileInfo htmlfile, docFile;
+            FileInfo htmlfile, rtfFile;
             string htmlfileName;
             Aspose.Email.HtmlSaveOptions htmlOptions = new Aspose.Email.HtmlSaveOptions
             {
@@ -1438,7 +1438,7 @@ namespace FenvaZo._0_
                                     }
                                     fileName = fileName + "(" + x + ")";
                                 }
-                                docFile = new FileInfo(savePath + folderPath + "\\" + fileName + ".rtf");
+                                rtfFile = new FileInfo(savePath + folderPath + "\\" + fileName + ".rtf");
                                 Microsoft.Office.Interop.Word.Application appWord = new Microsoft.Office.Interop.Word.Application();
                                 Microsoft.Office.Interop.Word.Document wordDocument = new Microsoft.Office.Interop.Word.Document();
                                 try
@@ -1465,7 +1465,7 @@ namespace FenvaZo._0_
                                     }
                                     catch { }
                                     wordDocument.ActiveWindow.View.Type = Microsoft.Office.Interop.Word.WdViewType.wdPrintView;
-                                    wordDocument.SaveAs(docFile.FullName, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatRTF);
+                                    wordDocument.SaveAs(rtfFile.FullName, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatRTF);
                                     wordDocument.Close(false);
                                     appWord.Quit();
                                 }
@@ -1528,7 +1528,7 @@ namespace FenvaZo._0_
                                 }
                                 fileName = fileName + "(" + x + ")";
                             }
-                            docFile = new FileInfo(savePath + rootFolderName + "\\" + fileName + ".rtf");
+                            rtfFile = new FileInfo(savePath + rootFolderName + "\\" + fileName + ".rtf");
                             Microsoft.Office.Interop.Word.Application appWord = new Microsoft.Office.Interop.Word.Application();
                             Microsoft.Office.Interop.Word.Document wordDocument = new Microsoft.Office.Interop.Word.Document();
                             try
@@ -1555,7 +1555,7 @@ namespace FenvaZo._0_
                                 }
                                 catch { }
                                 wordDocument.ActiveWindow.View.Type = Microsoft.Office.Interop.Word.WdViewType.wdPrintView;
-                                wordDocument.SaveAs(docFile.FullName, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatRTF);
+                                wordDocument.SaveAs(rtfFile.FullName, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatRTF);
                                 wordDocument.Close(false);
                                 appWord.Quit();
                             }
@@ -1936,7 +1936,7 @@ namespace FenvaZo._0_
 
             folderPos = 0;
             string attachPath = null;
-            string attachppendPath;
+            string attachFileName;
             string pdfFile;
             List<string> attachList = new List<string>();
             savePath = globalVarTelvaren.outputPath + "\\" + System.Windows.Forms.Application.ProductName + "_" + DateTime.Now.ToString("dd-MM-yy HH-mm-ss-tt") + "\\" + globalVarTelvaren.outputFormat + "/";
@@ -2055,19 +2055,19 @@ namespace FenvaZo._0_
                                         else if (globalVarTelvaren.pdfAttach)
                                         {
                                             item2.Save(attachPath + "Attachments/" + Path.GetFileName(item2.Name));
-                                            attachppendPath = Path.GetFileName(item2.Name);
+                                            attachFileName = Path.GetFileName(item2.Name);
                                             // The attachment object is disposed once saved. The
                                             // steps after it use only the file on disk, which
                                             // SaveAttachPdf deletes when done.
                                             item2.Dispose();
-                                            SaveAttachPdf(savePath + folderPath + "/", attachPath + "Attachments/" + attachppendPath, pdfVision, useOffice);
+                                            SaveAttachPdf(savePath + folderPath + "/", attachPath + "Attachments/" + attachFileName, pdfVision, useOffice);
                                         }
                                         else if (globalVarTelvaren.appendAttach)
                                         {
                                             item2.Save(attachPath + "Attachments/" + Path.GetFileName(item2.Name));
-                                            attachppendPath = Path.GetFileName(item2.Name);
+                                            attachFileName = Path.GetFileName(item2.Name);
                                             item2.Dispose();
-                                            SaveAttachPdf(savePath + folderPath + "/", attachPath + "Attachments/" + attachppendPath, pdfVision, useOffice);
+                                            SaveAttachPdf(savePath + folderPath + "/", attachPath + "Attachments/" + attachFileName, pdfVision, useOffice);
                                         }
                                     }
                                 }
@@ -2278,16 +2278,16 @@ namespace FenvaZo._0_
                                     else if (globalVarTelvaren.pdfAttach)
                                     {
                                         item2.Save(attachPath + "Attachments/" + Path.GetFileName(item2.Name));
-                                        attachppendPath = Path.GetFileName(item2.Name);
+                                        attachFileName = Path.GetFileName(item2.Name);
                                         item2.Dispose();
-                                        SaveAttachPdf(savePath + rootFolderName + "/", attachPath + "Attachments/" + attachppendPath, pdfVision, useOffice);
+                                        SaveAttachPdf(savePath + rootFolderName + "/", attachPath + "Attachments/" + attachFileName, pdfVision, useOffice);
                                     }
                                     else if (globalVarTelvaren.appendAttach)
                                     {
                                         item2.Save(attachPath + "Attachments/" + Path.GetFileName(item2.Name));
-                                        attachppendPath = Path.GetFileName(item2.Name);
+                                        attachFileName = Path.GetFileName(item2.Name);
                                         item2.Dispose();
-                                        SaveAttachPdf(savePath + rootFolderName + "/", attachPath + "Attachments/" + attachppendPath, pdfVision, useOffice);
+                                        SaveAttachPdf(savePath + rootFolderName + "/", attachPath + "Attachments/" + attachFileName, pdfVision, useOffice);
                                     }
                                 }
                             }
@@ -2569,20 +2569,20 @@ namespace FenvaZo._0_
         }
 
         /// <summary>
-        /// Rewrites "&lt;filePath&gt;&lt;htmlfileName&gt;.pdf" in place, with every file in
+        /// Rewrites "&lt;filePath&gt;&lt;pdfFileName&gt;.pdf" in place, with every file in
         /// attchPath embedded as a PDF file attachment, then deletes those files. Reading from a
         /// temp copy lets the original path be overwritten at the end. Any exception is swallowed,
         /// the reader and the temp copy are released, and the PDF stays as it was.
         /// </summary>
-        public static void MergeAttachment(string filePath, string htmlfileName, string attchPath)
+        public static void MergeAttachment(string filePath, string pdfFileName, string attchPath)
         {
             iTextSharp.text.pdf.PdfReader reader = null;
             try
             {
                 // File.Copy without overwrite throws if the temp copy already exists. The catch
                 // then leaves the PDF unchanged.
-                File.Copy(filePath + htmlfileName + ".pdf", tempPath + htmlfileName + ".pdf");
-                reader = new iTextSharp.text.pdf.PdfReader(tempPath + htmlfileName + ".pdf");
+                File.Copy(filePath + pdfFileName + ".pdf", tempPath + pdfFileName + ".pdf");
+                reader = new iTextSharp.text.pdf.PdfReader(tempPath + pdfFileName + ".pdf");
                 iTextSharp.text.Document document = new iTextSharp.text.Document();
                 MemoryStream fs = new MemoryStream();
                 iTextSharp.text.pdf.PdfWriter writer = iTextSharp.text.pdf.PdfWriter.GetInstance(document, fs);
@@ -2620,10 +2620,10 @@ namespace FenvaZo._0_
                 // The document must be closed before the stream bytes are taken, because closing
                 // writes the rest of the PDF.
                 document.Close();
-                File.WriteAllBytes(filePath + htmlfileName + ".pdf", fs.ToArray());
+                File.WriteAllBytes(filePath + pdfFileName + ".pdf", fs.ToArray());
                 reader.Close();
                 fs.Close();
-                File.Delete(tempPath + htmlfileName + ".pdf");
+                File.Delete(tempPath + pdfFileName + ".pdf");
                 // Deleting the embedded files keeps them from being embedded again with the next
                 // message.
                 foreach (var item in attachments)
@@ -2633,7 +2633,7 @@ namespace FenvaZo._0_
             }catch
             {
                 reader?.Close();
-                File.Delete(tempPath + htmlfileName + ".pdf");
+                File.Delete(tempPath + pdfFileName + ".pdf");
             }
         }
 
@@ -2755,7 +2755,7 @@ namespace FenvaZo._0_
             License license = new License();
             license.SetLicense("Aspose.Email.lic");
             folderPos = 0;
-            Aspose.Email.Clients.Exchange.ExchangeFolderInfo tempFolderInfo = null;
+            Aspose.Email.Clients.Exchange.ExchangeFolderInfo rootFolderInfo = null;
             Aspose.Email.Clients.Exchange.ExchangeFolderInfoCollection mailFolders = null;
             savePath = globalVarTelvaren.outputPath + "\\" + System.Windows.Forms.Application.ProductName + "_" + DateTime.Now.ToString("dd-MM-yy HH-mm-ss-tt") + "\\" + globalVarTelvaren.outputFormat + "/";
             // With slash as the separator, a relative path such as "2019/Q1" creates nested
@@ -2798,7 +2798,7 @@ namespace FenvaZo._0_
                 {
                     if (rootFolderName == m.DisplayName)
                     {
-                        tempFolderInfo = m;
+                        rootFolderInfo = m;
                     }
                 }
                 foreach (var i in globalVarTelvaren.NodeLists[folderPos].ToArray())
@@ -2814,7 +2814,7 @@ namespace FenvaZo._0_
                         // The root directory itself maps to the root folder found above.
                         if (item == i)//check rootFolderName and locationFolder
                         {
-                            exchngeFolderInfo = tempFolderInfo;
+                            exchngeFolderInfo = rootFolderInfo;
                         }
                         else
                         {
@@ -2823,7 +2823,7 @@ namespace FenvaZo._0_
                             folderPath = i.Replace(item + "/", "");
                             try
                             {
-                                globalVarTelvaren.iewsClient.CreateFolder(tempFolderInfo.Uri, folderPath);
+                                globalVarTelvaren.iewsClient.CreateFolder(rootFolderInfo.Uri, folderPath);
                             }
                             catch { }
                             // The search follows the path's display names: a direct child named
@@ -2832,7 +2832,7 @@ namespace FenvaZo._0_
                             // Without a match no folder is set, and the messages are not
                             // appended.
                             exchngeFolderInfo = null;
-                            mailFolders = globalVarTelvaren.iewsClient.ListSubFolders(tempFolderInfo.Uri);
+                            mailFolders = globalVarTelvaren.iewsClient.ListSubFolders(rootFolderInfo.Uri);
                             foreach (var m in mailFolders)
                             {
                                 if (folderPath == m.DisplayName)
@@ -2886,7 +2886,7 @@ namespace FenvaZo._0_
                             try
                             {
                                 // Loose files go into the root folder for this entry.
-                                globalVarTelvaren.iewsClient.AppendMessage(tempFolderInfo.Uri, mailMessage);
+                                globalVarTelvaren.iewsClient.AppendMessage(rootFolderInfo.Uri, mailMessage);
                                 globalVarTelvaren.fileCount += 1;
                             }
                             catch { }
@@ -2932,7 +2932,7 @@ namespace FenvaZo._0_
             License license = new License();
             license.SetLicense("Aspose.Email.lic");
             folderPos = 0;
-            Aspose.Email.Clients.Exchange.ExchangeFolderInfo tempFolderInfo = null;
+            Aspose.Email.Clients.Exchange.ExchangeFolderInfo rootFolderInfo = null;
             Aspose.Email.Clients.Exchange.ExchangeFolderInfoCollection mailFolders = null;
             savePath = globalVarTelvaren.outputPath + "\\" + System.Windows.Forms.Application.ProductName + "_" + DateTime.Now.ToString("dd-MM-yy HH-mm-ss-tt") + "\\" + globalVarTelvaren.outputFormat + "/";
             // Copied into the static field so subFolderCheckingAdmin uses the same client and
@@ -2977,7 +2977,7 @@ namespace FenvaZo._0_
                 {
                     if (rootFolderName == m.DisplayName)
                     {
-                        tempFolderInfo = m;
+                        rootFolderInfo = m;
                     }
                 }
                 foreach (var i in globalVarTelvaren.NodeLists[folderPos].ToArray())
@@ -2992,18 +2992,18 @@ namespace FenvaZo._0_
                         itemsCount = 0;
                         if (item == i)//check rootFolderName and basePath
                         {
-                            exchngeFolderInfo = tempFolderInfo;
+                            exchngeFolderInfo = rootFolderInfo;
                         }
                         else
                         {
                             folderPath = i.Replace(item + "/", "");
                             try
                             {
-                                iewsClient.CreateFolder(tempFolderInfo.Uri, folderPath);
+                                iewsClient.CreateFolder(rootFolderInfo.Uri, folderPath);
                             }
                             catch { }
                             exchngeFolderInfo = null;
-                            mailFolders = iewsClient.ListSubFolders(tempFolderInfo.Uri);
+                            mailFolders = iewsClient.ListSubFolders(rootFolderInfo.Uri);
                             foreach (var m in mailFolders)
                             {
                                 if (folderPath == m.DisplayName)
@@ -3056,7 +3056,7 @@ namespace FenvaZo._0_
                         {
                             try
                             {
-                                iewsClient.AppendMessage(tempFolderInfo.Uri, mailMessage);
+                                iewsClient.AppendMessage(rootFolderInfo.Uri, mailMessage);
                                 globalVarTelvaren.fileCount += 1;
                             }
                             catch { }
